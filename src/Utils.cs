@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace UDS_FLASHER
+{
+    /// <summary>
+    /// Empty placeholder class.
+    /// </summary>
+    class Utils
+    {
+
+    }
+}
