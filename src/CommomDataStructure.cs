@@ -163,6 +163,7 @@ namespace UDS_FLASHER
         public const byte TRANSFER_DATA_SUSPENDED   =   0x71;
         public const byte GEN_PROG_FAILURE          =   0x72;
         public const byte WRONG_BLOCK_SEQUENCE_CNTR =   0x73;
+        public const byte RESPONSE_PENDING          =   0x78;
         public const byte VOLTAGE_TOO_HIGH          =   0x92;
         public const byte VOLTAGE_TOO_LOW           =   0x93;
     };

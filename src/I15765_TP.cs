@@ -61,7 +61,7 @@ namespace UDS_FLASHER
         /// BitConverter on little-endian hardware puts the low byte of the 64-bit payload first, so
         /// byte 0 of the request buffer is the PCI byte.
         /// </summary>
-        public static void DecomposeResponse(sBus.CANFrame ReqMsg)
+        public static void DecomposeResponse(CANFrame ReqMsg)
         {
             byte[] dataArray = new byte[8];
             dataArray = BitConverter.GetBytes(ReqMsg.msg.data);
@@ -121,7 +121,7 @@ namespace UDS_FLASHER
                             return;
                         }
                         buffer_u8 = new byte[dataLen_u16];
-                        total_bytes_u32 = i15765_nlrequestBuff[1];
+                        total_bytes_u32 = dataLen_u16;
                         Buffer.BlockCopy(i15765_nlrequestBuff, 2, buffer_u8, 0, MaxDataLength_u8);
                         buffer_index_u32 = (MaxDataLength_u8 - 1);
                         // The first consecutive frame after a first frame carries sequence number
@@ -141,7 +141,7 @@ namespace UDS_FLASHER
                         }
                         SNCtr_u8++;
 
-                        bytes_pend_u32 = total_bytes_u32 - buffer_index_u32;
+                        bytes_pend_u32 = Math.Min(MaxDataLength_u8, total_bytes_u32 - buffer_index_u32);
                         // Keeps the copy inside both the reassembly buffer and the staging buffer.
                         // On failure the frame is dropped and the partial reassembly is left as it
                         // is.
@@ -162,7 +162,6 @@ namespace UDS_FLASHER
                         break;
 
                     case DCAN_PCI_FC:
-                        step_u8 = (byte)(i15765_nlrequestBuff[1] & LOWER_NIBBLE_MASK);
                         switch (step_u8)
                         {
                             case DCAN_FC_CTS:
@@ -207,6 +206,8 @@ namespace UDS_FLASHER
                 Buffer.BlockCopy(resplist.ToArray(), 0, i15765_nlrespBuff, 0, resplist.Count);
                 I15765_TP_BufferLen = resplist.Count;
                 resplen = I15765_TP_BufferLen;
+                responselistOffset = 0;
+                seqNum = 0;
             if (resplen > 7)
             {
                 responselistLen = I15765_TP_BufferLen;
@@ -268,6 +269,7 @@ namespace UDS_FLASHER
                         }
                         TotalFrames += 1;
                         I1576_TP_Frame = I1576_TP_Frame_En_t.I15765_CF_E;
+                        I1576_TP_State = I1576_TP_State_En_t.I15765_ST_WAIT_FC_E;
                         // Rounds up to count the consecutive frames. For 20 bytes, 14 remain,
                         // giving 2 frames; for 21 bytes, 15 remain, giving 3.
                         NumFrames = ((responselistLen - 6) % 7 == 0)
@@ -364,7 +366,7 @@ namespace UDS_FLASHER
         /// </summary>
         public static bool SendSBusMsg(byte[] dataArray)
         {
-            sBus.CanMsg respmsg = new sBus.CanMsg();
+            CanMsg respmsg = new CanMsg();
             respmsg.id = 0x7E0;
             respmsg.dlc = 8;//BYTESPERFRAME
             respmsg.chNum = 0x01;

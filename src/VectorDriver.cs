@@ -53,6 +53,7 @@ namespace UDS_FLASHER
 
         // Rx thread
         static Thread rxThread;
+        static volatile bool rxThreadRun_b = false;
 
         // Baudrate for VN1630
         public static uint Baudrate_Ch0 = 500000;
@@ -141,7 +142,7 @@ namespace UDS_FLASHER
                 xlPrintConfig();
 
                 permissionMask = accessMask;
-
+                CANDriver.XL_OpenPort(ref portHandle, appName, accessMask, ref permissionMask, 1024, XLDefine.XL_InterfaceVersion.XL_INTERFACE_VERSION, busType);
 
                 // Bitrates are set per channel mask, so channel 0 and channel 1 can run at
                 // different rates.
@@ -151,8 +152,12 @@ namespace UDS_FLASHER
                 CANDriver.XL_CanResetAcceptance(portHandle, accessMask, 0x00000001); ; //XL_CAN_EXTID
                 CANDriver.XL_CanFlushTransmitQueue(portHandle, accessMask);
                 CANDriver.XL_FlushReceiveQueue(portHandle);
-                // The receive thread loops forever and is never stopped; Cleanup does not end it.
+                CANDriver.XL_ActivateChannel(portHandle, accessMask, busType, flags);
+                CANDriver.XL_SetNotification(portHandle, ref eventHandle, 1);
+                // The receive thread runs in the background until Cleanup ends it.
+                rxThreadRun_b = true;
                 rxThread = new Thread(RXThread);
+                rxThread.IsBackground = true;
                 rxThread.Start();
 
             }
@@ -197,8 +202,11 @@ namespace UDS_FLASHER
         public static void Cleanup()
         {
             // Exceptions are swallowed so shutdown goes on even if the driver was never opened.
+            // The receive thread ends first, within its 1 s wait, before its port closes.
             try
             {
+                rxThreadRun_b = false;
+                rxThread?.Join();
                 if (CANDriver != null)
                 {
                     CANDriver.XL_DeactivateChannel(portHandle, accessMask);
@@ -370,7 +378,7 @@ namespace UDS_FLASHER
 
             WaitResults waitRes = WaitResults.WAIT_OBJECT_0;
 
-            while (true)
+            while (rxThreadRun_b)
             {
                 waitRes = (WaitResults)WaitForSingleObject(eventHandle, 1000);
 
