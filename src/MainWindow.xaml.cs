@@ -12,6 +12,8 @@ namespace UDS_FLASHER
     /// </summary>
     public partial class MainWindow : Window
     {
+        private bool IsConnected_b = false;
+
         public MainWindow()
         {
             InitializeComponent();
@@ -32,7 +34,10 @@ namespace UDS_FLASHER
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            UDS.Deinit();
+            if (IsConnected_b)
+            {
+                UDS.Deinit();
+            }
         }
 
         private void MenuItemLicenseManager_Click(object sender, RoutedEventArgs e)
@@ -51,12 +56,17 @@ namespace UDS_FLASHER
 
         private void Connect_Btn_Click(object sender, RoutedEventArgs e)
         {
-            // A second Connect first releases the interface connected before.
-            UDS.Deinit();
-            CAN_Driver_En = (CAN_Driver_En_t)Enum.Parse(typeof(CAN_Driver_En_t), (string)((ComboBoxItem)IfaceComboBox.SelectedItem).Tag);
             try
             {
-                StatusLabel.Content = UDS.Init() ? "Connected" : "Connection failed";
+                // A second Connect first releases the interface connected before.
+                if (IsConnected_b)
+                {
+                    IsConnected_b = false;
+                    UDS.Deinit();
+                }
+                CAN_Driver_En = (CAN_Driver_En_t)Enum.Parse(typeof(CAN_Driver_En_t), (string)((ComboBoxItem)IfaceComboBox.SelectedItem).Tag);
+                IsConnected_b = UDS.Init();
+                StatusLabel.Content = IsConnected_b ? "Connected" : "Connection failed";
             }
             catch (Exception ex)
             {

@@ -189,7 +189,7 @@ namespace UDS_FLASHER
                     return TestServerReturn.FAIL_INVALIDINPUT;
                 }
 
-                if (record.RecType == 0x00)
+                if ((record.RecType == 0x00) && (record.RecDataLen > 0))
                 {
                     uint address = (record.ExtLinAddress << 16) + (record.ExtSegAddress << 4) + record.Address;
                     for (uint i = 0; i < record.RecDataLen; i++)
