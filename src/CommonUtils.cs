@@ -161,8 +161,9 @@ namespace UDS_FLASHER
                     return rsa.VerifyData(machineData, Convert.FromBase64String(licenseKey.Trim()), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
             }
-            catch (FormatException)
+            catch (Exception)
             {
+                // Not Base64, or no signature at all (an empty key, for one).
                 return false;
             }
         }
