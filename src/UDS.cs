@@ -154,7 +154,8 @@ namespace UDS_FLASHER
 
             T_HEX_RECORD record = new T_HEX_RECORD();
             record.MinAddress = uint.MaxValue;
-            SortedDictionary<uint, byte> data = new SortedDictionary<uint, byte>();
+            // Each data record's address and its bytes as read (length, address, type, data, checksum).
+            List<KeyValuePair<uint, byte[]>> dataRecords = new List<KeyValuePair<uint, byte[]>>();
             foreach (string line in File.ReadAllLines(path))
             {
                 byte[] bytes;
@@ -192,10 +193,7 @@ namespace UDS_FLASHER
                 if ((record.RecType == 0x00) && (record.RecDataLen > 0))
                 {
                     uint address = (record.ExtLinAddress << 16) + (record.ExtSegAddress << 4) + record.Address;
-                    for (uint i = 0; i < record.RecDataLen; i++)
-                    {
-                        data[address + i] = bytes[4 + i];
-                    }
+                    dataRecords.Add(new KeyValuePair<uint, byte[]>(address, bytes));
                     record.MinAddress = Math.Min(record.MinAddress, address);
                     record.MaxAddress = Math.Max(record.MaxAddress, address + record.RecDataLen - 1);
                 }
@@ -213,7 +211,7 @@ namespace UDS_FLASHER
                 }
             }
 
-            if (data.Count == 0)
+            if (dataRecords.Count == 0)
             {
                 return TestServerReturn.FAIL_INVALIDINPUT;
             }
@@ -222,9 +220,9 @@ namespace UDS_FLASHER
             {
                 image[i] = 0xFF;
             }
-            foreach (KeyValuePair<uint, byte> entry in data)
+            foreach (KeyValuePair<uint, byte[]> entry in dataRecords)
             {
-                image[entry.Key - record.MinAddress] = entry.Value;
+                Buffer.BlockCopy(entry.Value, 4, image, (int)(entry.Key - record.MinAddress), entry.Value.Length - 5);
             }
             startAddress = record.MinAddress;
             return TestServerReturn.SUCCESS;
