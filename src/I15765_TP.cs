@@ -155,9 +155,12 @@ namespace UDS_FLASHER
                         Buffer.BlockCopy(i15765_nlrequestBuff, 1, buffer_u8, buffer_index_u32, bytes_pend_u32);
                         buffer_index_u32 = buffer_index_u32 + bytes_pend_u32;
                         bytes_recv_u32 = buffer_index_u32;
+                        // A completed message is handed on once; later consecutive frames have
+                        // nothing to append to.
                         if (total_bytes_u32 == bytes_recv_u32)
                         {
                             processFrame(buffer_u8, (UInt16)buffer_u8.Count());
+                            buffer_u8 = null;
                         }
                         break;
 

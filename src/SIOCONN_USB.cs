@@ -96,9 +96,10 @@ namespace UDS_FLASHER
         }
 
         /// <summary>
-        /// Also adds the notifier handler, so using both this and RegisterUSBDeviceFoundCallback
-        /// registers it twice. Returns false if the device is missing or an endpoint cannot be
-        /// opened; the rx callback is registered only on success.
+        /// Also adds the notifier handler until USB_deinit, so using both this and
+        /// RegisterUSBDeviceFoundCallback registers it twice. Returns false if the device is missing
+        /// or an endpoint cannot be opened; the rx callback and the notifier handler stay
+        /// registered only on success.
         /// </summary>
         public static bool USB_init(DelegateUSBCallback rxCallbackFptr)
         {
@@ -118,6 +119,7 @@ namespace UDS_FLASHER
             }
             catch
             {
+                UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotiryEvent;
                 return false;
             }
 
@@ -130,10 +132,12 @@ namespace UDS_FLASHER
         }
 
         /// <summary>
-        /// Close failures are ignored. The reader's DataReceived handler stays attached.
+        /// Close failures are ignored. The reader's DataReceived handler stays attached; the
+        /// notifier handler that USB_init added is removed.
         /// </summary>
         public static void USB_deinit(DelegateUSBCallback rxCallbackFptr)
         {
+            UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotiryEvent;
             try
             {
                 MyUsbDevice.Close();
@@ -148,15 +152,15 @@ namespace UDS_FLASHER
         }
 
         /// <summary>
-        /// Blocks up to 200 ms; the byte count and the error code are discarded. USB_init must have
-        /// succeeded first, or USB_writer is null.
+        /// Blocks up to 200 ms; returns false when the write fails or sends fewer bytes than given.
+        /// USB_init must have succeeded first, or USB_writer is null.
         /// </summary>
-        public static void USB_send_data(byte[] send_array)
+        public static bool USB_send_data(byte[] send_array)
         {
             int ByteTrans;
 
-            USB_writer.Write(send_array, 200, out ByteTrans);
-            return;
+            ErrorCode errorCode = USB_writer.Write(send_array, 200, out ByteTrans);
+            return (ErrorCode.None == errorCode) && (ByteTrans == send_array.Length);
         }
     }
 }

@@ -86,8 +86,7 @@ namespace UDS_FLASHER
         [STAThread]
         public static void Init()
         {
-            // The driver is opened a second time below; the status of that call and of
-            // GetDriverConfig is not checked.
+            // The status of GetDriverConfig is not checked.
             XLClass.XLstatus xlStatus = CANDriver.XL_OpenDriver();
 
             if (XLClass.XLstatus.XL_SUCCESS != xlStatus)
@@ -95,7 +94,6 @@ namespace UDS_FLASHER
                 throw new Exception(xlStatus.ToString());
             }
 
-            xlStatus = CANDriver.XL_OpenDriver();
             xlStatus = CANDriver.XL_GetDriverConfig(ref driverConfig);
             CANDriver.VersionToString(driverConfig.dllVersion);
 
@@ -312,16 +310,20 @@ namespace UDS_FLASHER
 
         /// <summary>
         /// Looks up the handler by the same (chNum &lt;&lt; 29) + ID key used for registration. It
-        /// runs on the receive thread, so handlers must marshal work to the UI themselves.
+        /// runs on the receive thread, so handlers must marshal work to the UI themselves; the
+        /// dictionary is locked, as other threads register and unregister.
         /// </summary>
         public static void ReceiveCallBack(CANMsg rxMsg)
         {
             uint chNum_Id = 0;
             chNum_Id = (rxMsg.chNum << 29) + rxMsg.ID;
 
-            if ((DictCANDrvDelegates.ContainsKey(chNum_Id)) && (DictCANDrvDelegates[chNum_Id] != null))
+            lock (DictCANDrvDelegates)
             {
-                DictCANDrvDelegates[chNum_Id].Invoke(rxMsg);
+                if ((DictCANDrvDelegates.ContainsKey(chNum_Id)) && (DictCANDrvDelegates[chNum_Id] != null))
+                {
+                    DictCANDrvDelegates[chNum_Id].Invoke(rxMsg);
+                }
             }
         }
 
@@ -336,14 +338,17 @@ namespace UDS_FLASHER
             uint chNum_Id = 0;
             chNum_Id = (can_channel << 29) + ID;
 
-            if (DictCANDrvDelegates.ContainsKey(chNum_Id) == false)
+            lock (DictCANDrvDelegates)
             {
-                DictCANDrvDelegates.Add(chNum_Id, RxCallbackFptr.Invoke);
-                
-            }
-            else
-            {
-                DictCANDrvDelegates[chNum_Id] += RxCallbackFptr.Invoke;
+                if (DictCANDrvDelegates.ContainsKey(chNum_Id) == false)
+                {
+                    DictCANDrvDelegates.Add(chNum_Id, RxCallbackFptr.Invoke);
+
+                }
+                else
+                {
+                    DictCANDrvDelegates[chNum_Id] += RxCallbackFptr.Invoke;
+                }
             }
 
             
@@ -357,9 +362,12 @@ namespace UDS_FLASHER
             uint chNum_Id = 0;
             chNum_Id = (chNum << 29) + ID;
 
-            if ((DictCANDrvDelegates.ContainsKey(chNum_Id)))
+            lock (DictCANDrvDelegates)
             {
-                DictCANDrvDelegates.Remove(chNum_Id);
+                if ((DictCANDrvDelegates.ContainsKey(chNum_Id)))
+                {
+                    DictCANDrvDelegates.Remove(chNum_Id);
+                }
             }
             return 0;
         }
@@ -367,8 +375,8 @@ namespace UDS_FLASHER
 
         /// <summary>
         /// Waits on eventHandle with a 1 s timeout, then drains XL_Receive until the queue is
-        /// empty. Only plain received data frames are dispatched; error, remote, overrun, NERR,
-        /// TX-complete and TX-request frames are dropped.
+        /// empty or it fails. Only plain received data frames are dispatched; error, remote,
+        /// overrun, NERR, TX-complete and TX-request frames are dropped.
         /// </summary>
         public static void RXThread()
         {
@@ -386,7 +394,8 @@ namespace UDS_FLASHER
                 {
                     xlStatus = XLClass.XLstatus.XL_SUCCESS;
 
-                    while (xlStatus != XLClass.XLstatus.XL_ERR_QUEUE_IS_EMPTY)
+                    // An empty queue or any receive error ends the draining.
+                    while (xlStatus == XLClass.XLstatus.XL_SUCCESS)
                     {
                         xlStatus = CANDriver.XL_Receive(portHandle, ref receivedEvent);
                         // if receiving succeed....
@@ -419,7 +428,9 @@ namespace UDS_FLASHER
                                 // SendMsgToECU packs it.
                                 can_message.Data = BitConverter.ToUInt64(data, 0);
                                 can_message.TimeStamp = receivedEvent.timeStamp;
-                                can_message.chNum = receivedEvent.chanIndex;
+                                // chanIndex is the hardware's global channel index; its mask
+                                // tells which application channel received the frame.
+                                can_message.chNum = ((1UL << receivedEvent.chanIndex) == accessMask1) ? CAN_CHANNEL_02 : CAN_CHANNEL_01;
 
 
                                 ReceiveCallBack(can_message);

@@ -42,7 +42,10 @@ namespace sBusDriver
             try
             {
                 Marshal.StructureToPtr(msg, handle.AddrOfPinnedObject(), false);
-                SIOCONN_USB.USB_send_data(packet);
+                if (!SIOCONN_USB.USB_send_data(packet))
+                {
+                    return ErrorStatus_En_t.SBUS_FAILURE;
+                }
             }
             catch (Exception)
             {

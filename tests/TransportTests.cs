@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using vxlapi_NET20;
 using Xunit;
 
 namespace UDS_FLASHER.Tests
@@ -68,6 +69,29 @@ namespace UDS_FLASHER.Tests
         }
 
         [Fact]
+        public void ResponsesReachUdsWhenItsChannelIsAssignedAnotherHardwareChannel()
+        {
+            ecu.Dispose();
+            XLDriver config = new XLDriver();
+            config.XL_SetApplConfig(UserConfig.VectorAppName, 0, 1, 0, 1, 1);
+            config.XL_SetApplConfig(UserConfig.VectorAppName, 1, 1, 0, 0, 1);
+            try
+            {
+                using (VirtualEcu ecuOnSecondChannel = new VirtualEcu(2))
+                {
+                    UDS.UDS_Resp_En = UDS_Resp_En_t.UDS_IDLE_E;
+                    ecuOnSecondChannel.Respond(0x71, 0x01);
+                    Assert.True(VirtualEcu.WaitFor(() => UDS.UDS_Resp_En == UDS_Resp_En_t.UDS_PROCEED_E));
+                }
+            }
+            finally
+            {
+                config.XL_SetApplConfig(UserConfig.VectorAppName, 0, 1, 0, 0, 1);
+                config.XL_SetApplConfig(UserConfig.VectorAppName, 1, 1, 0, 1, 1);
+            }
+        }
+
+        [Fact]
         public void MultiFrameResponseIsReassembledOnce()
         {
             UDS.UDS_Resp_En = UDS_Resp_En_t.UDS_IDLE_E;
@@ -84,6 +108,7 @@ namespace UDS_FLASHER.Tests
             Assert.True(VirtualEcu.WaitFor(() => UDS.UDS_Resp_En == UDS_Resp_En_t.UDS_PROCEED_E));
             Assert.Equal(response, UDS.ResponseBuff);
             UDS.UDS_Resp_En = UDS_Resp_En_t.UDS_IDLE_E;
+            ecu.Send(UserConfig.CANID_UDS_REQ, 0x24, 0, 0, 0, 0, 0, 0, 0);
             Thread.Sleep(200);
             Assert.Equal(UDS_Resp_En_t.UDS_IDLE_E, UDS.UDS_Resp_En);
         }

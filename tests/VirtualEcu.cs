@@ -8,25 +8,27 @@ using vxlapi_NET20;
 namespace UDS_FLASHER.Tests
 {
     /// <summary>
-    /// The ECU in the tests: its own port on channel 0 of the XL stand-in's virtual bus, with the
-    /// tool connected to that bus through UDS.Init. It reads the tool's frames on 0x7E0 and
+    /// The ECU in the tests: its own port on a channel of the XL stand-in (channel 0 unless given),
+    /// with the tool connected to it through UDS.Init. It reads the tool's frames on 0x7E0 and
     /// answers on 0x7E8.
     /// </summary>
     public sealed class VirtualEcu : IDisposable
     {
         private readonly XLDriver driver = new XLDriver();
+        private readonly ulong channelMask;
         private int port = -1;
 
-        public VirtualEcu()
+        public VirtualEcu(ulong channelMask = 1)
         {
+            this.channelMask = channelMask;
             MainWindow.CAN_Driver_En = CAN_Driver_En_t.CAN_DRV_VECTOR_XL_E;
             if (!UDS.Init())
             {
                 throw new InvalidOperationException("UDS.Init failed");
             }
-            ulong permissionMask = 1;
-            driver.XL_OpenPort(ref port, "ECU", 1, ref permissionMask, 1024, XLDefine.XL_InterfaceVersion.XL_INTERFACE_VERSION, (uint)XLDefine.XL_BusTypes.XL_BUS_TYPE_CAN);
-            driver.XL_ActivateChannel(port, 1, (uint)XLDefine.XL_BusTypes.XL_BUS_TYPE_CAN, 0);
+            ulong permissionMask = channelMask;
+            driver.XL_OpenPort(ref port, "ECU", channelMask, ref permissionMask, 1024, XLDefine.XL_InterfaceVersion.XL_INTERFACE_VERSION, (uint)XLDefine.XL_BusTypes.XL_BUS_TYPE_CAN);
+            driver.XL_ActivateChannel(port, channelMask, (uint)XLDefine.XL_BusTypes.XL_BUS_TYPE_CAN, 0);
         }
 
         /// <summary>
@@ -60,7 +62,7 @@ namespace UDS_FLASHER.Tests
             events.xlEvent[0].tagData.can_Msg.id = id;
             events.xlEvent[0].tagData.can_Msg.dlc = 8;
             Array.Copy(data, events.xlEvent[0].tagData.can_Msg.data, data.Length);
-            driver.XL_CanTransmit(port, 1, events);
+            driver.XL_CanTransmit(port, channelMask, events);
         }
 
         /// <summary>

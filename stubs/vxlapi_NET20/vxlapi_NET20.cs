@@ -1,5 +1,5 @@
-// Stand-in for the Vector XL Driver Library's .NET wrapper (vxlapi_NET20) and its hardware: a
-// virtual CAN bus with two virtual channels, channel i having mask 1 << i. Only the members that
+// Stand-in for the Vector XL Driver Library's .NET wrapper (vxlapi_NET20) and its hardware: two
+// virtual CAN channels, each a bus of its own, channel i having mask 1 << i. Only the members that
 // VectorDriver calls are here. On Windows the real vxlapi_NET20.dll replaces this library.
 using System;
 using System.Collections.Generic;
@@ -119,6 +119,7 @@ namespace vxlapi_NET20
         private static readonly object busLock = new object();
         private static readonly Dictionary<int, Port> ports = new Dictionary<int, Port>();
         private static int nextPortHandle = 1;
+        private static readonly Dictionary<string, uint> assignedChannels = new Dictionary<string, uint>();
 
         [DllImport("libc", SetLastError = true)]
         private static extern int eventfd(uint initval, int flags);
@@ -169,7 +170,8 @@ namespace vxlapi_NET20
         }
 
         /// <summary>
-        /// Application channel 0 and 1 are assigned to virtual channel 0 and 1.
+        /// An application channel is assigned to the virtual channel that XL_SetApplConfig gave it,
+        /// else to the virtual channel of the same number.
         /// </summary>
         public XLClass.XLstatus XL_GetApplConfig(string appName, uint appChannel, ref uint hwType, ref uint hwIndex, ref uint hwChannel, uint busType)
         {
@@ -179,12 +181,16 @@ namespace vxlapi_NET20
             }
             hwType = 1;
             hwIndex = 0;
-            hwChannel = appChannel;
+            if (!assignedChannels.TryGetValue(appName + "/" + appChannel, out hwChannel))
+            {
+                hwChannel = appChannel;
+            }
             return XLClass.XLstatus.XL_SUCCESS;
         }
 
         public XLClass.XLstatus XL_SetApplConfig(string appName, uint appChannel, uint hwType, uint hwIndex, uint hwChannel, uint busType)
         {
+            assignedChannels[appName + "/" + appChannel] = hwChannel;
             return XLClass.XLstatus.XL_SUCCESS;
         }
 
@@ -286,8 +292,8 @@ namespace vxlapi_NET20
         }
 
         /// <summary>
-        /// Puts each event on the bus: every other active port receives it once for each channel in
-        /// its mask.
+        /// Puts each event on the channels of accessMask: every other active port receives it once
+        /// for each of those channels in its mask.
         /// </summary>
         public XLClass.XLstatus XL_CanTransmit(int portHandle, ulong accessMask, XLClass.xl_event_collection eventCollection)
         {
@@ -303,7 +309,7 @@ namespace vxlapi_NET20
                     {
                         for (int channel = 0; channel < CHANNEL_COUNT; channel++)
                         {
-                            if (entry.Key == portHandle || !entry.Value.active || (entry.Value.mask & (1UL << channel)) == 0)
+                            if (entry.Key == portHandle || !entry.Value.active || (entry.Value.mask & accessMask & (1UL << channel)) == 0)
                             {
                                 continue;
                             }
