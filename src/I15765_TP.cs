@@ -36,7 +36,7 @@ namespace UDS_FLASHER
         public const byte DCAN_FC_OVERFLOW = 0x02;
         public const byte HIGHER_NIBBLE_MASK = 0xF0;
         public const byte LOWER_NIBBLE_MASK = 0x0F;
-        public static I1576_TP_Frame_En_t I1576_TP_Frame;
+        public static I15765_TP_Frame_En_t I15765_TP_Frame;
         private static int I15765_TP_BufferLen = 0;
         private static byte[] buffer_u8;
         private static byte seqNum = 0;
@@ -52,7 +52,7 @@ namespace UDS_FLASHER
         public static UInt16 datatoRxTx_u16 = 0;
         public static byte SNCtr_u8 = 0;
         public static byte NumofConFramesServer = 0;
-        public static I1576_TP_State_En_t I1576_TP_State = I1576_TP_State_En_t.I15765_ST_IDLE_E;
+        public static I15765_TP_State_En_t I15765_TP_State = I15765_TP_State_En_t.I15765_ST_IDLE_E;
         private static int total_bytes_u32 = 0;
         private static int buffer_index_u32 = 0;
         private static int bytes_recv_u32 = 0;
@@ -170,8 +170,8 @@ namespace UDS_FLASHER
                             case DCAN_FC_CTS:
                                 // Clear-to-send moves the state to FC_RECV, which lets
                                 // PrepareFrame keep sending consecutive frames.
-                                NumofConFramesServer = i15765_nlrequestBuff[1];// number of consicutive frames the server will expect from the client 
-                                I1576_TP_State = I1576_TP_State_En_t.I15765_ST_FC_RECV_E;
+                                NumofConFramesServer = i15765_nlrequestBuff[1];// number of consecutive frames the server will expect from the client 
+                                I15765_TP_State = I15765_TP_State_En_t.I15765_ST_FC_RECV_E;
                                 break;
                             // Wait leaves the state unchanged, so sending pauses until another
                             // flow control arrives.
@@ -180,7 +180,7 @@ namespace UDS_FLASHER
                             case DCAN_FC_OVERFLOW:
                                 // PrepareFrame only acts in SEND_MSG or FC_RECV, so the error
                                 // state stops transmission.
-                                I1576_TP_State = I1576_TP_State_En_t.I15765_ST_ERROR_E;
+                                I15765_TP_State = I15765_TP_State_En_t.I15765_ST_ERROR_E;
                                 break;
                         }
                         break;
@@ -214,13 +214,13 @@ namespace UDS_FLASHER
             if (resplen > 7)
             {
                 responselistLen = I15765_TP_BufferLen;
-                I1576_TP_Frame = I1576_TP_Frame_En_t.I15765_FF_E;
+                I15765_TP_Frame = I15765_TP_Frame_En_t.I15765_FF_E;
             }
             else
             {
-                I1576_TP_Frame = I1576_TP_Frame_En_t.I15765_SF_E;
+                I15765_TP_Frame = I15765_TP_Frame_En_t.I15765_SF_E;
             }
-            I1576_TP_State = I1576_TP_State_En_t.I15765_ST_SEND_MSG_E;
+            I15765_TP_State = I15765_TP_State_En_t.I15765_ST_SEND_MSG_E;
         }
 
         /// <summary>
@@ -229,12 +229,12 @@ namespace UDS_FLASHER
         /// </summary>
         public static void PrepareFrame()
         {
-            if (I1576_TP_State_En_t.I15765_ST_SEND_MSG_E == I1576_TP_State ||
-                I1576_TP_State_En_t.I15765_ST_FC_RECV_E == I1576_TP_State)
+            if (I15765_TP_State_En_t.I15765_ST_SEND_MSG_E == I15765_TP_State ||
+                I15765_TP_State_En_t.I15765_ST_FC_RECV_E == I15765_TP_State)
             {
-                switch (I1576_TP_Frame)
+                switch (I15765_TP_Frame)
                 {
-                    case I1576_TP_Frame_En_t.I15765_SF_E: //reporting SF event
+                    case I15765_TP_Frame_En_t.I15765_SF_E: //reporting SF event
                         byte[] data = new byte[8];
                         // With at most 7 bytes the length fits in the low nibble, leaving the high
                         // nibble 0, which is the single-frame PCI.
@@ -250,9 +250,9 @@ namespace UDS_FLASHER
                         }
                         I15765_TP_BufferLen = 0;
                         Array.Clear(i15765_nlrespBuff, 0, MAX_LENGTH_BUFFER);
-                        I1576_TP_State = I1576_TP_State_En_t.I15765_ST_IDLE_E;
+                        I15765_TP_State = I15765_TP_State_En_t.I15765_ST_IDLE_E;
                         break;
-                    case I1576_TP_Frame_En_t.I15765_FF_E:   //handling FF events
+                    case I15765_TP_Frame_En_t.I15765_FF_E:   //handling FF events
                         byte[] datarsp = new byte[8];
                         // For a length of 20 this gives 0x10 0x14.
                         datarsp[0] = (byte)(DCAN_PCI_FF | (resplen >> 8));
@@ -271,8 +271,8 @@ namespace UDS_FLASHER
                             SendSBusMsg(datarsp);
                         }
                         TotalFrames += 1;
-                        I1576_TP_Frame = I1576_TP_Frame_En_t.I15765_CF_E;
-                        I1576_TP_State = I1576_TP_State_En_t.I15765_ST_WAIT_FC_E;
+                        I15765_TP_Frame = I15765_TP_Frame_En_t.I15765_CF_E;
+                        I15765_TP_State = I15765_TP_State_En_t.I15765_ST_WAIT_FC_E;
                         // Rounds up to count the consecutive frames. For 20 bytes, 14 remain,
                         // giving 2 frames; for 21 bytes, 15 remain, giving 3.
                         NumFrames = ((responselistLen - 6) % 7 == 0)
@@ -281,7 +281,7 @@ namespace UDS_FLASHER
                         Thread.Sleep(50);
                         
                         break;
-                    case I1576_TP_Frame_En_t.I15765_CF_E:
+                    case I15765_TP_Frame_En_t.I15765_CF_E:
                         if (NumFrames != 0)
                         {
                             byte[] datafc = new byte[8];
@@ -331,8 +331,8 @@ namespace UDS_FLASHER
                             responselistLen = 0;
                             NumFrames = 0;
                             Array.Clear(i15765_nlrespBuff, 0, MAX_LENGTH_BUFFER);
-                            I1576_TP_State = I1576_TP_State_En_t.I15765_ST_IDLE_E;
-                            I1576_TP_Frame = I1576_TP_Frame_En_t.I15765_IDLE_E;
+                            I15765_TP_State = I15765_TP_State_En_t.I15765_ST_IDLE_E;
+                            I15765_TP_Frame = I15765_TP_Frame_En_t.I15765_IDLE_E;
                         }
                         break;
                 }

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 namespace UDS_FLASHER
 {
     /// <summary>
-    /// Interaction logic for LicenceManager.xaml
+    /// Interaction logic for LicenseManager.xaml
     /// </summary>
     public partial class LicenseManager
     {

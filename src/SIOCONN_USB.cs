@@ -48,7 +48,7 @@ namespace UDS_FLASHER
                 usb_dev_found_callback += dev_found_callback.Invoke;
                 callback_dev_found_registered_b = true;
             }
-            UsbDeviceNotifier.OnDeviceNotify += OnDeviceNotiryEvent;
+            UsbDeviceNotifier.OnDeviceNotify += OnDeviceNotifyEvent;
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace UDS_FLASHER
         /// Reports arrival or removal only for the matching VID/PID. Any exception, including a
         /// null callback when nothing is registered, is swallowed.
         /// </summary>
-        static void OnDeviceNotiryEvent(object sender, DeviceNotifyEventArgs e)
+        static void OnDeviceNotifyEvent(object sender, DeviceNotifyEventArgs e)
         {
             
             try
@@ -103,7 +103,7 @@ namespace UDS_FLASHER
         /// </summary>
         public static bool USB_init(DelegateUSBCallback rxCallbackFptr)
         {
-            UsbDeviceNotifier.OnDeviceNotify += OnDeviceNotiryEvent;
+            UsbDeviceNotifier.OnDeviceNotify += OnDeviceNotifyEvent;
             try
             {
                 // Find and open the usb device.
@@ -119,7 +119,7 @@ namespace UDS_FLASHER
             }
             catch
             {
-                UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotiryEvent;
+                UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotifyEvent;
                 return false;
             }
 
@@ -137,7 +137,7 @@ namespace UDS_FLASHER
         /// </summary>
         public static void USB_deinit(DelegateUSBCallback rxCallbackFptr)
         {
-            UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotiryEvent;
+            UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotifyEvent;
             try
             {
                 MyUsbDevice.Close();

@@ -14,14 +14,14 @@ namespace UDS_FLASHER
         {
             public CAN_Driver_En_t IfaceName;
             public string IfacePortName;
-            public uint IfaceBuadrate;
+            public uint IfaceBaudrate;
             public uint IfaceCanId;
 
-            public CurrentIface_St_t(CAN_Driver_En_t _IfaceName, string _IfacePortName, uint _Ifacebuad, uint _IfaceCanId)
+            public CurrentIface_St_t(CAN_Driver_En_t _IfaceName, string _IfacePortName, uint _IfaceBaudrate, uint _IfaceCanId)
             {
                 IfaceName = _IfaceName;
                 IfacePortName = _IfacePortName;
-                IfaceBuadrate = _Ifacebuad;
+                IfaceBaudrate = _IfaceBaudrate;
                 IfaceCanId = _IfaceCanId;
             }
         };

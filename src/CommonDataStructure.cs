@@ -100,7 +100,7 @@ namespace UDS_FLASHER
     /// <summary>
     /// ISO 15765 frame kinds: single, first, consecutive and flow control.
     /// </summary>
-    public enum I1576_TP_Frame_En_t
+    public enum I15765_TP_Frame_En_t
     {
         I15765_IDLE_E = 0,
         I15765_SF_E,
@@ -108,7 +108,7 @@ namespace UDS_FLASHER
         I15765_CF_E,
         I15765_FC_E
     }
-    public enum I1576_TP_State_En_t
+    public enum I15765_TP_State_En_t
     {
         I15765_ST_IDLE_E = 0,
         I15765_ST_SEND_MSG_E,
