@@ -63,8 +63,7 @@ namespace UDS_FLASHER
         /// </summary>
         public static void DecomposeResponse(CANFrame ReqMsg)
         {
-            byte[] dataArray = new byte[8];
-            dataArray = BitConverter.GetBytes(ReqMsg.msg.data);
+            byte[] dataArray = BitConverter.GetBytes(ReqMsg.msg.data);
 
             Buffer.BlockCopy(dataArray, 0, i15765_tp_requestBuff, 0, dataArray.Length);
             // The flag is consumed by I15765_NLThreadFunc; a second frame arriving before it runs
@@ -73,8 +72,7 @@ namespace UDS_FLASHER
         }
         public static void DecomposeResponse(CANMsg ReqMsg)
         {
-            byte[] dataArray = new byte[8];
-            dataArray = BitConverter.GetBytes(ReqMsg.Data);
+            byte[] dataArray = BitConverter.GetBytes(ReqMsg.Data);
             Buffer.BlockCopy(dataArray, 0, i15765_tp_requestBuff, 0, dataArray.Length);
             requestIndication_b = true;
         }
@@ -159,7 +157,7 @@ namespace UDS_FLASHER
                         // nothing to append to.
                         if (total_bytes_u32 == bytes_recv_u32)
                         {
-                            processFrame(buffer_u8, (UInt16)buffer_u8.Count());
+                            processFrame(buffer_u8, (UInt16)buffer_u8.Length);
                             buffer_u8 = null;
                         }
                         break;
@@ -344,7 +342,7 @@ namespace UDS_FLASHER
             List<byte> datacont = new List<byte>();
             // Clear-to-send with block size 0; the rest of the 8-byte frame is filled with
             // PADDING.
-            datacont.Add(0x30);
+            datacont.Add(DCAN_PCI_FC | DCAN_FC_CTS);
             datacont.Add(0x00);
             if ((datacont.Count % BYTESPERFRAME) != 0)
             {
@@ -370,10 +368,9 @@ namespace UDS_FLASHER
         public static bool SendSBusMsg(byte[] dataArray)
         {
             CanMsg respmsg = new CanMsg();
-            respmsg.id = 0x7E0;
-            respmsg.dlc = 8;//BYTESPERFRAME
+            respmsg.id = UserConfig.CANID_UDS_RESP;
+            respmsg.dlc = BYTESPERFRAME;
             respmsg.chNum = 0x01;
-            respmsg.data = 0;
             respmsg.data = BitConverter.ToUInt64(dataArray, 0);
             if (sBus.SendMsgToUSB(respmsg) != sBus.ErrorStatus_En_t.SBUS_SUCCESS)
             {
@@ -391,10 +388,9 @@ namespace UDS_FLASHER
         public static bool SendVectorXLMsg(byte[] dataArray)
         {
             CANMsg respmsg = new CANMsg(); //xl_event
-            respmsg.ID = 0x7E0;
-            respmsg.DLC = 8;//BYTESPERFRAME
-            respmsg.chNum = 0x00;
-            respmsg.Data = 0;
+            respmsg.ID = UserConfig.CANID_UDS_RESP;
+            respmsg.DLC = BYTESPERFRAME;
+            respmsg.chNum = VectorDriver.CAN_CHANNEL_01;
             respmsg.Data = BitConverter.ToUInt64(dataArray, 0);
             if (VectorDriver.SendMsgToECU(respmsg) != 0)
             {

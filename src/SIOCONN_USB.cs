@@ -81,11 +81,11 @@ namespace UDS_FLASHER
             {
                 if (e.Device.IdVendor == DEVICE_VID && e.Device.IdProduct == DEVICE_PID)
                 {
-                    if ((int)(EventType.DeviceArrival) == (int)(e.EventType))
+                    if (EventType.DeviceArrival == e.EventType)
                     {
                         usb_dev_found_callback.Invoke(Device_found_event_En_t.DEVICE_ARRIVED_E);
                     }
-                    else if ((int)(EventType.DeviceRemoveComplete) == (int)(e.EventType))
+                    else if (EventType.DeviceRemoveComplete == e.EventType)
                     {
                         usb_dev_found_callback.Invoke(Device_found_event_En_t.DEVICE_REMOVED_E);
                     }

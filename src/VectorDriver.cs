@@ -56,8 +56,8 @@ namespace UDS_FLASHER
         static volatile bool rxThreadRun_b = false;
 
         // Baudrate for VN1630
-        public static uint Baudrate_Ch0 = 500000;
-        public static uint Baudrate_Ch1 = 250000;
+        public static uint Baudrate_Ch0 = UserConfig.Baudrate_ch1;
+        public static uint Baudrate_Ch1 = UserConfig.Baudrate_ch2;
 
         /// <summary>
         /// Start as all-ones masks and are only ever narrowed by AND; nothing else reads them.
@@ -96,8 +96,6 @@ namespace UDS_FLASHER
 
             xlStatus = CANDriver.XL_GetDriverConfig(ref driverConfig);
             CANDriver.VersionToString(driverConfig.dllVersion);
-
-            int channelCount = (int)driverConfig.channelCount;
 
             for (int i = 0; i < driverConfig.channelCount; i++)
             {
@@ -144,10 +142,10 @@ namespace UDS_FLASHER
 
                 // Bitrates are set per channel mask, so channel 0 and channel 1 can run at
                 // different rates.
-                ConfigureBaudrate(0, Baudrate_Ch0);
-                ConfigureBaudrate(1, Baudrate_Ch1);
+                ConfigureBaudrate(CAN_CHANNEL_01, Baudrate_Ch0);
+                ConfigureBaudrate(CAN_CHANNEL_02, Baudrate_Ch1);
                 CANDriver.XL_CanResetAcceptance(portHandle, accessMask, 0x00000002); //XL_CAN_STDID
-                CANDriver.XL_CanResetAcceptance(portHandle, accessMask, 0x00000001); ; //XL_CAN_EXTID
+                CANDriver.XL_CanResetAcceptance(portHandle, accessMask, 0x00000001); //XL_CAN_EXTID
                 CANDriver.XL_CanFlushTransmitQueue(portHandle, accessMask);
                 CANDriver.XL_FlushReceiveQueue(portHandle);
                 CANDriver.XL_ActivateChannel(portHandle, accessMask, busType, flags);
@@ -172,7 +170,7 @@ namespace UDS_FLASHER
         /// </summary>
         public static int AddToAcceptanceFilterByID(UInt32 ID)
         {
-            XLClass.XLstatus xlStatus = ((XLClass.XLstatus)(0xFF));
+            XLClass.XLstatus xlStatus = (XLClass.XLstatus)0xFF;
 
             if ((true == CommonUtils.IsExtendedCANID(ID)))
             {
@@ -221,9 +219,9 @@ namespace UDS_FLASHER
         {
             // Channel 0 uses accessMask0; any other number uses accessMask1. Returns 0 on success,
             // -1 otherwise.
-            XLClass.XLstatus xlStatus = (XLClass.XLstatus)(0xFF);
+            XLClass.XLstatus xlStatus = (XLClass.XLstatus)0xFF;
 
-            if (ChannelNum == 0)
+            if (ChannelNum == CAN_CHANNEL_01)
             {
                 xlStatus = CANDriver.XL_CanSetChannelBitrate(portHandle, accessMask0, baudrate);
             }
@@ -281,10 +279,10 @@ namespace UDS_FLASHER
 
             xlEventCollection.xlEvent[0].tagData.can_Msg.id = CAN_message.ID;
             xlEventCollection.xlEvent[0].tagData.can_Msg.dlc = (ushort)CAN_message.DLC;
-            xlEventCollection.xlEvent[0].tagData.can_Msg.data = (System.BitConverter.GetBytes(CAN_message.Data));
-            xlEventCollection.xlEvent[0].tag = (byte)((XLDefine.XLevent_type.XL_TRANSMIT_MSG));
+            xlEventCollection.xlEvent[0].tagData.can_Msg.data = BitConverter.GetBytes(CAN_message.Data);
+            xlEventCollection.xlEvent[0].tag = (byte)XLDefine.XLevent_type.XL_TRANSMIT_MSG;
 
-            if (CAN_message.chNum == 1)
+            if (CAN_message.chNum == CAN_CHANNEL_02)
             {
                 xlStatus = CANDriver.XL_CanTransmit(portHandle, accessMask1, xlEventCollection);
             }
@@ -315,8 +313,7 @@ namespace UDS_FLASHER
         /// </summary>
         public static void ReceiveCallBack(CANMsg rxMsg)
         {
-            uint chNum_Id = 0;
-            chNum_Id = (rxMsg.chNum << 29) + rxMsg.ID;
+            uint chNum_Id = (rxMsg.chNum << 29) + rxMsg.ID;
 
             lock (DictCANDrvDelegates)
             {
@@ -333,10 +330,9 @@ namespace UDS_FLASHER
         /// <param name="ID"></param>
         /// <param name="RxCallbackFptr"></param>
         /// <returns></returns>
-        public static void RegisterRxCallBack(uint ID, DelegateCANDrvRxCallback RxCallbackFptr, uint can_channel=1)
+        public static void RegisterRxCallBack(uint ID, DelegateCANDrvRxCallback RxCallbackFptr, uint can_channel = CAN_CHANNEL_02)
         {
-            uint chNum_Id = 0;
-            chNum_Id = (can_channel << 29) + ID;
+            uint chNum_Id = (can_channel << 29) + ID;
 
             lock (DictCANDrvDelegates)
             {
@@ -359,8 +355,7 @@ namespace UDS_FLASHER
         /// </summary>
         public static int UnRegisterRxCallBack(uint ID, uint chNum)
         {
-            uint chNum_Id = 0;
-            chNum_Id = (chNum << 29) + ID;
+            uint chNum_Id = (chNum << 29) + ID;
 
             lock (DictCANDrvDelegates)
             {
@@ -421,7 +416,7 @@ namespace UDS_FLASHER
                                 // back without bit 31 and matches keys registered with the plain
                                 // 29-bit ID.
                                 can_message.ID = receivedEvent.tagData.can_Msg.id & 0x3FFFFFFF;
-                                can_message.DLC = (uint)receivedEvent.tagData.can_Msg.dlc;
+                                can_message.DLC = receivedEvent.tagData.can_Msg.dlc;
                                 byte[] data = receivedEvent.tagData.can_Msg.data;
 
                                 // Assumes data holds at least 8 bytes; the byte order matches how
