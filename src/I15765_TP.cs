@@ -2,7 +2,6 @@ using System;
 using System.IO.Ports;
 using System.Threading;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using sBusDriver;
 using System.Windows;
